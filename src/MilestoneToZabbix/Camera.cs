@@ -2,10 +2,12 @@ using System;
 
 namespace MilestoneToZabbix
 {
+    enum CameraStatus { ONLINE, OFFLINE, UNKNOWN }
+
     class Camera
     {
         public Guid Guid { get => _guid; }
-        public CameraStatus Status { get => _status; set => _status = value; }
+        public CameraStatus Status { get => _status; set { if (value != _status) _changeStateCount++; _status = value; } }
         public string Name { get => _name; }
         public string RecServer { get => _recServer; }
         public int ChangeStateCount { get => _changeStateCount; }

@@ -19,7 +19,7 @@ namespace MilestoneToZabbix
         [STAThread]
         static void Main(string[] args)
         {
-            if (Environment.UserInteractive == false)
+            if (Environment.UserInteractive == false && args.Length == 0)
             {
                 // running as service
 
