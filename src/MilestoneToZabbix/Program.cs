@@ -39,15 +39,15 @@ namespace MilestoneToZabbix
                 }
                 catch(VideoOS.Platform.SDK.Platform.ServerNotFoundMIPException)
                 {
-                    Console.WriteLine("Server not found: " + milestoneServer);
+                    throw new Exception("Server not found: " + milestoneServer);
                 }
                 catch(VideoOS.Platform.SDK.Platform.InvalidCredentialsMIPException)
                 {
-                    Console.WriteLine("Invalid credentials");
+                    throw new Exception("Invalid credentials");
                 }
                 catch (Exception ex)
                 {
-                    Console.WriteLine("General connection error: " + ex.Message);
+                    throw new Exception("General connection error: " + ex.Message);
                 }
 
                 ServiceBase[] ServicesToRun;

@@ -104,7 +104,7 @@ namespace Zabbix
                         byte[] sendHeader = Encoding.ASCII.GetBytes("ZBXD");
                         byte[] length = new byte[4];
                         byte[] flags = { 0x01 };
-                        byte[] JSONrequest = Encoding.ASCII.GetBytes(JSONrequestData);
+                        byte[] JSONrequest = Encoding.UTF8.GetBytes(JSONrequestData);
                         byte[] send = sendHeader.Concat(flags).Concat(BitConverter.GetBytes(JSONrequest.Length)).Concat(length).Concat(JSONrequest).ToArray();
 
                         objNs.Write(send, 0, send.Length);

@@ -54,7 +54,7 @@ public class MilestoneToZabbixTests
         return new MilestoneToZabbixService(true);
     }
 
-    void Site(string backState) => File.WriteAllText(_site, $"{Front};Front;rs1;Responding\n{Back};Back;rs2;{backState}");
+    void Site(string backState) => File.WriteAllText(_site, $"{Front};Frönt;rs1;Responding\n{Back};Back;rs2;{backState}");
 
     [Fact]
     public async Task DiscoverSendsEachCameraWithItsMacros()
@@ -62,7 +62,7 @@ public class MilestoneToZabbixTests
         var served = Serve();
         LogIn().DoZabbixDiscovery(true);
         var request = (await served).Replace("\\\"", "'");
-        Assert.Contains($"{{'{{#CAMERA_GUID}}':'{Front}','{{#CAMERA_NAME}}':'Front','{{#REC_SERVER}}':'rs1'}}", request);
+        Assert.Contains($"{{'{{#CAMERA_GUID}}':'{Front}','{{#CAMERA_NAME}}':'Frönt','{{#REC_SERVER}}':'rs1'}}", request);
         Assert.Contains($"{{'{{#CAMERA_GUID}}':'{Back}','{{#CAMERA_NAME}}':'Back','{{#REC_SERVER}}':'rs2'}}", request);
     }
 
@@ -84,6 +84,9 @@ public class MilestoneToZabbixTests
         Assert.Contains(Item($"changes[{Back}]", "0"), await Serve());
         service.StopMonitoring();
     }
+
+    [Fact]
+    public void ServiceStartWithoutALoginFails() => Assert.ThrowsAny<Exception>(() => typeof(Program).Assembly.EntryPoint.Invoke(null, new[] { new string[0] }));
 
     [Fact]
     public void InstallRecordsThisExeAndUninstallRemovesIt()

@@ -4,7 +4,7 @@ namespace MilestoneToZabbix.Properties
 {
     internal sealed partial class Settings : ApplicationSettingsBase
     {
-        public static Settings Default { get; } = (Settings)Synchronized(new Settings());
+        public static Settings Default { get; } = new Settings();
 
         [ApplicationScopedSetting, DefaultSettingValue("http://localhost/")]
         public string MilestoneServer => (string)this["MilestoneServer"];
