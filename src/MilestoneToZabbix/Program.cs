@@ -79,16 +79,16 @@ namespace MilestoneToZabbix
 
                 if (Connected)
                 {
-                    MilestoneToZabbixService dataAndAlertService = new MilestoneToZabbixService(true);
+                    MilestoneToZabbixService service = new MilestoneToZabbixService(true);
                     switch (args[0])
                     {
                         case "discover":
-                            dataAndAlertService.DoZabbixDiscovery(true);
+                            service.DoZabbixDiscovery(true);
                             VideoOS.Platform.SDK.Environment.RemoveAllServers();
                             break;
                         case "update":
-                            dataAndAlertService.DoZabbixDiscovery(true);
-                            dataAndAlertService.StartMonitoring();
+                            service.DoZabbixDiscovery(true);
+                            service.StartMonitoring();
                             while (true)
                             {
                                 Console.WriteLine("Press q to quit");
@@ -96,7 +96,7 @@ namespace MilestoneToZabbix
                                 if (key.Key == ConsoleKey.Q)
                                     break;
                             }
-                            dataAndAlertService.StopMonitoring();
+                            service.StopMonitoring();
                             VideoOS.Platform.SDK.Environment.RemoveAllServers();
                             break;
                         case "install":
