@@ -68,14 +68,14 @@ namespace Zabbix
             var jarray = new JArray();
             foreach (ZabbixLLDItem lldValue in lldValues)
             {
-                var dataString = new JObject();
+                var dataObject = new JObject();
                 foreach (var kv in lldValue.values)
                 {
                     var prop = new JProperty(kv.Key, kv.Value);
-                    dataString.Add(prop);
+                    dataObject.Add(prop);
                 }
 
-                jarray.Add(dataString);
+                jarray.Add(dataObject);
             }
 
             var jsonForZabbix = new JObject(new JProperty("data", jarray));
@@ -102,10 +102,10 @@ namespace Zabbix
                     using (NetworkStream objNs = tcpClient.GetStream())
                     {
                         byte[] sendHeader = Encoding.ASCII.GetBytes("ZBXD");
-                        byte[] length = new byte[4];
+                        byte[] reserved = new byte[4];
                         byte[] flags = { 0x01 };
                         byte[] JSONrequest = Encoding.UTF8.GetBytes(JSONrequestData);
-                        byte[] send = sendHeader.Concat(flags).Concat(BitConverter.GetBytes(JSONrequest.Length)).Concat(length).Concat(JSONrequest).ToArray();
+                        byte[] send = sendHeader.Concat(flags).Concat(BitConverter.GetBytes(JSONrequest.Length)).Concat(reserved).Concat(JSONrequest).ToArray();
 
                         objNs.Write(send, 0, send.Length);
                         objNs.Flush();
