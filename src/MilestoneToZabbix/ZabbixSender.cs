@@ -71,8 +71,7 @@ namespace Zabbix
                 var dataObject = new JObject();
                 foreach (var kv in lldValue.values)
                 {
-                    var prop = new JProperty(kv.Key, kv.Value);
-                    dataObject.Add(prop);
+                    dataObject.Add(new JProperty(kv.Key, kv.Value));
                 }
 
                 jarray.Add(dataObject);
@@ -130,8 +129,7 @@ namespace Zabbix
                         string resultString = Encoding.UTF8.GetString(inStream);
                         string returnString = resultString.Substring(resultString.IndexOf('{'));
 
-                        SenderResponse senderResponse = JsonConvert.DeserializeObject<SenderResponse>(returnString);
-                        return senderResponse;
+                        return JsonConvert.DeserializeObject<SenderResponse>(returnString);
                     }
                 }
             }
